@@ -44,6 +44,7 @@ namespace A3DataClientUpdate
             this.textBoxDetails.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
             this.textBoxDetails.Size = new System.Drawing.Size(1036, 364);
             this.textBoxDetails.TabIndex = 2;
+            this.textBoxDetails.TextChanged += new System.EventHandler(this.textBoxDetails_TextChanged);
             // 
             // A3DataClientUpdate
             // 
