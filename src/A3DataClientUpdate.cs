@@ -773,8 +773,9 @@ namespace A3DataClientUpdate
                         // serviceTimeout (30 s) for Stopped.
                         StopService("A3Client", 1);
                         // Processes are killed by name prefix. A Kill that throws skips the
-                        // remaining kills and is logged as success.
-                        Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("a3data")).ToList().ForEach(x => x.Kill());
+                        // remaining kills and is logged as success. This program's own
+                        // process (A3DataClientUpdate) shares the prefix and is left out.
+                        Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("a3data") && x.Id != Process.GetCurrentProcess().Id).ToList().ForEach(x => x.Kill());
                         Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("a2client")).ToList().ForEach(x => x.Kill());
                         Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("aputil")).ToList().ForEach(x => x.Kill());
                     }
@@ -826,7 +827,7 @@ namespace A3DataClientUpdate
                 System.Threading.Thread.Sleep(3000);
 
                 //attempt to initiate - as it sometimes fails we start manually
-                if (Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("a3data")).ToList().Count() == 0)
+                if (Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("a3data") && x.Id != Process.GetCurrentProcess().Id).ToList().Count() == 0)
                 {
                     Logging("startA3", "Error starting A3 service. Starting processes...", true);
                     // The fallback starts both executables and checks again at once, without
@@ -836,7 +837,7 @@ namespace A3DataClientUpdate
                     ProcessStartInfo A2Client = new ProcessStartInfo(@"C:\Program Files\Selvoto\A2\Client\A2Client.exe");
                     Process p2 = Process.Start(A2Client);
 
-                    if (Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("a3data")).ToList().Count() == 0)
+                    if (Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("a3data") && x.Id != Process.GetCurrentProcess().Id).ToList().Count() == 0)
                     {
                         // Logged as success, so a failed start never fails the overall Result.
                         Logging("startA3", "ERROR: Failed to start A3 service or processes", true, true); //server does'nt use it and warning will look bad 
