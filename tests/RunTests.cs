@@ -21,7 +21,7 @@ namespace DataClientUpdate.Tests
             Directory.CreateDirectory(dir);
             Versions = versions;
             string script = Path.Combine(Repo, "stubs", "update_server.py");
-            server = Process.Start(new ProcessStartInfo("python3", string.Join(" ", script, Port, Path.Combine(dir, "versions.txt"), Path.Combine(dir, "reports.txt"))) { UseShellExecute = false, RedirectStandardError = true });
+            server = Process.Start(new ProcessStartInfo("python3", string.Join(" ", "\"" + script + "\"", Port, Path.Combine(dir, "versions.txt"), Path.Combine(dir, "reports.txt"))) { UseShellExecute = false, RedirectStandardError = true });
             server.BeginErrorReadLine();
             for (int i = 0; i < 100 && !Listening(Port); i++) Thread.Sleep(100);
         }
@@ -31,7 +31,7 @@ namespace DataClientUpdate.Tests
             set { File.WriteAllText(Path.Combine(dir, "versions.txt"), value); }
         }
 
-        public static string Repo
+        static string Repo
         {
             get
             {
