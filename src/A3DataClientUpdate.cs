@@ -678,8 +678,17 @@ namespace A3DataClientUpdate
                     if (temp.ToLower().Contains("pollserverminutes="))
                     {
                         // If several lines match, the last one wins. int.Parse needs only digits
-                        // after the key, e.g. "pollserverminutes=60" gives 60.
-                        CurrentValue = int.Parse(temp.ToLower().Replace("pollserverminutes=", ""));
+                        // after the key, e.g. "pollserverminutes=60" gives 60. Any other value,
+                        // e.g. "60 ; minutes", is logged as a failure and the interval left as it is.
+                        try
+                        {
+                            CurrentValue = int.Parse(temp.ToLower().Replace("pollserverminutes=", ""));
+                        }
+                        catch (Exception ex)
+                        {
+                            Logging("checkA3PollInterval", "There was an error: " + ex.Message, false, true);
+                            return;
+                        }
                     }
                 }
             }
