@@ -739,6 +739,11 @@ namespace A3DataClientUpdate
                         }
                     }
                 }
+                if (CurrentValueOriginalText == "unknown")
+                {
+                    Logging("checkA3NextConnection", "NextConnection was not found", true);
+                    return;
+                }
                 
                 //Update the raw file
                 //RANDOMISE between 30 minutes and 4 hours for new poll
