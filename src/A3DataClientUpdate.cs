@@ -732,10 +732,11 @@ namespace A3DataClientUpdate
                         if (temp.ToLower().Contains("nextconnection="))
                         {
                             CurrentValueOriginalText = temp;
-                            // DateTime.Parse throws on text the current culture cannot read. The
+                            // The date is read day first, as this step writes it, whatever the
+                            // machine's culture. DateTime.Parse throws on text it cannot read. The
                             // catch below then logs a failure and leaves
                             // A3DataClientRequiresUpdating as it was.
-                            CurrentValue = DateTime.Parse(temp.ToLower().Replace("nextconnection=", ""));
+                            CurrentValue = DateTime.Parse(temp.ToLower().Replace("nextconnection=", ""), new System.Globalization.CultureInfo("en-GB"));
                         }
                     }
                 }
@@ -752,7 +753,7 @@ namespace A3DataClientUpdate
                 // minutes to just under 4 hours. Example: 7200 moves a read value of 10:00 to
                 // 12:00 the same day.
                 int interval = rand.Next(1800, 14400); //in seconds from 30 minutes to 4 hours
-                string TextToApply = "NextConnection=" + CurrentValue.AddSeconds(interval).ToString("dd/MM/yyyy HH:mm:ss"); //call this much after the current value to allow the machine to have its service started
+                string TextToApply = "NextConnection=" + CurrentValue.AddSeconds(interval).ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); //call this much after the current value to allow the machine to have its service started
                 A3DataClientTxt = A3DataClientTxt.Replace(CurrentValueOriginalText, TextToApply);
                 Logging("checkA3NextConnection", "New value set from " + CurrentValueOriginalText + " to " + TextToApply, true, true);
                 // Every pass that gets here without an exception marks the file for rewriting. So
