@@ -775,9 +775,9 @@ namespace A3DataClientUpdate
             try
             {
                 // While any SQSRunner process is found, A3 is not stopped.
-                foreach (Process checkVpn in Process.GetProcessesByName("SQSRunner")) { SQSRunnerActive = true; }
-                foreach (Process checkVpn in Process.GetProcessesByName("SQSRunner.exe")) { SQSRunnerActive = true; }
-                foreach (Process checkVpn in Process.GetProcessesByName("SQSRun~1.exe")) { SQSRunnerActive = true; }
+                foreach (Process proc in Process.GetProcessesByName("SQSRunner")) { SQSRunnerActive = true; }
+                foreach (Process proc in Process.GetProcessesByName("SQSRunner.exe")) { SQSRunnerActive = true; }
+                foreach (Process proc in Process.GetProcessesByName("SQSRun~1.exe")) { SQSRunnerActive = true; }
 
                 if (!SQSRunnerActive)
                 {
@@ -892,9 +892,9 @@ namespace A3DataClientUpdate
                 {
                     //do not return failure as can install from remote drive which will not function as a service
                     bool SQSRunnerActive = false;
-                    foreach (Process checkVpn in Process.GetProcessesByName("A3DataClient")) { SQSRunnerActive = true; }
-                    foreach (Process checkVpn in Process.GetProcessesByName("A3Data~1")) { SQSRunnerActive = true; }
-                    foreach (Process checkVpn in Process.GetProcessesByName("A3Data~2")) { SQSRunnerActive = true; }
+                    foreach (Process proc in Process.GetProcessesByName("A3DataClient")) { SQSRunnerActive = true; }
+                    foreach (Process proc in Process.GetProcessesByName("A3Data~1")) { SQSRunnerActive = true; }
+                    foreach (Process proc in Process.GetProcessesByName("A3Data~2")) { SQSRunnerActive = true; }
                     if (SQSRunnerActive) { answerRequired = "exe Running"; }
                 }
                 catch
