@@ -891,11 +891,11 @@ namespace A3DataClientUpdate
                 try
                 {
                     //do not return failure as can install from remote drive which will not function as a service
-                    bool SQSRunnerActive = false;
-                    foreach (Process proc in Process.GetProcessesByName("A3DataClient")) { SQSRunnerActive = true; }
-                    foreach (Process proc in Process.GetProcessesByName("A3Data~1")) { SQSRunnerActive = true; }
-                    foreach (Process proc in Process.GetProcessesByName("A3Data~2")) { SQSRunnerActive = true; }
-                    if (SQSRunnerActive) { answerRequired = "exe Running"; }
+                    bool A3DataClientActive = false;
+                    foreach (Process proc in Process.GetProcessesByName("A3DataClient")) { A3DataClientActive = true; }
+                    foreach (Process proc in Process.GetProcessesByName("A3Data~1")) { A3DataClientActive = true; }
+                    foreach (Process proc in Process.GetProcessesByName("A3Data~2")) { A3DataClientActive = true; }
+                    if (A3DataClientActive) { answerRequired = "exe Running"; }
                 }
                 catch
                 {
