@@ -847,10 +847,10 @@ namespace A3DataClientUpdate
                     Logging("startA3", "Error starting A3 service. Starting processes...", true);
                     // The fallback starts both executables and checks again at once, without
                     // waiting.
-                    ProcessStartInfo SQSRunner = new ProcessStartInfo(@"C:\Program Files\Selvoto\SQLSuite\A3DataClient.exe");
-                    Process p = Process.Start(SQSRunner);
+                    ProcessStartInfo A3DataClient = new ProcessStartInfo(@"C:\Program Files\Selvoto\SQLSuite\A3DataClient.exe");
+                    Process.Start(A3DataClient);
                     ProcessStartInfo A2Client = new ProcessStartInfo(@"C:\Program Files\Selvoto\A2\Client\A2Client.exe");
-                    Process p2 = Process.Start(A2Client);
+                    Process.Start(A2Client);
 
                     if (Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("a3data") && x.Id != Process.GetCurrentProcess().Id).ToList().Count() == 0)
                     {
