@@ -1068,7 +1068,7 @@ namespace A3DataClientUpdate
                 }
                 else
                 {
-                    System.Threading.Thread.Sleep(500); ;
+                    System.Threading.Thread.Sleep(500);
                     KillProcess(procName, numberOfRetries = numberOfRetries - 1);
                 }
 
