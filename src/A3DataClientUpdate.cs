@@ -881,7 +881,6 @@ namespace A3DataClientUpdate
             try
             {
                 ServiceController service = new ServiceController(serviceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(serviceTimeout);
                 // Reading Status throws when no A3Client service is installed. The catch then
                 // looks for the client running as a plain process.
                 answerRequired = "service " + service.Status;
@@ -990,7 +989,6 @@ namespace A3DataClientUpdate
             try
             {
                 ServiceController service = new ServiceController(serviceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(serviceTimeout);
                 
                 if (service.Status.ToString().ToLower() == "startpending")
                 {
@@ -1022,7 +1020,6 @@ namespace A3DataClientUpdate
             try
             {
                 ServiceController service = new ServiceController(serviceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(serviceTimeout);
 
                 // Returns the status in lower case, e.g. "running" or "stopped", or "error" if it
                 // cannot be read.
