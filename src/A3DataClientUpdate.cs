@@ -1100,10 +1100,8 @@ namespace A3DataClientUpdate
                 Logging("taskkill error for " + procName, ex.Message, true); //if can't force kill it won't cause a problem unless later check finds its still running
             }
             System.Threading.Thread.Sleep(3000);
-            Process[] procs = Process.GetProcessesByName(procName);
-            for (var i = 0; i < procs.Length; i++)
+            foreach (Process proc in Process.GetProcessesByName(procName))
             {
-                var proc = procs[i];
                 // Logs at most one line, however many matches remain.
                 Logging("Service/Process still running", procName, true, true);
                 break;
